@@ -44,7 +44,8 @@ class Player : Form
         url.Width = 500; Compat.PlaceholderTextCompat(url); top.Controls.Add(url);
         Add(top, "Open URL", () => Open(url.Text));
         Add(top, "Open file", () => { using (OpenFileDialog d = new OpenFileDialog()) { d.Filter = "Media files|*.mp4;*.mkv;*.ts;*.m3u8;*.mp3;*.wav|All files|*.*"; if (d.ShowDialog() == DialogResult.OK) Open(d.FileName); } });
-        Add(top, "Engine setup", () => Process.Start("https://github.com/mpv-player/mpv/releases"));
+        // Mono's Process.Start never hands a URL to the desktop, so on Unix xdg-open opens it.
+        Add(top, "Engine setup", () => { string releases = "https://github.com/mpv-player/mpv/releases"; if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", releases); else Process.Start(releases); });
         Add(top, "M3U link", () => CatalogWindow(false)); Add(top, "Xtream Codes", () => CatalogWindow(true));
         video.Dock = DockStyle.Fill; video.BackColor = Color.Black;
         FlowLayoutPanel bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = ninety, Padding = new Padding(12) };
@@ -117,9 +118,15 @@ class Player : Form
             // These options keep user mpv config, scripts and default key bindings out, so keys
             // stay with the form.
             mpv_set_option_string(engine, "config", "no"); mpv_set_option_string(engine, "load-scripts", "no"); mpv_set_option_string(engine, "terminal", "no"); mpv_set_option_string(engine, "input-default-bindings", "no");
+            // Without this the video window takes the keys while the pointer is over it, so Escape
+            // would not reach the form in fullscreen.
+            mpv_set_option_string(engine, "input-vo-keyboard", "no");
             // The wid option must be set before mpv_initialize. Reading video.Handle creates the
             // panel's window, and Init runs on Shown so that window already exists.
             mpv_set_option_string(engine, "wid", video.Handle.ToInt64().ToString()); mpv_set_option_string(engine, "hwdec", "auto-safe"); mpv_set_option_string(engine, "cache", "yes");
+            // gpu-sw lets a software renderer (no GPU, as under Xvfb) pass mpv's GPU probe, whose DRM
+            // fallback would close the X connection at the second video output.
+            mpv_set_option_string(engine, "gpu-sw", "yes");
             if (mpv_initialize(engine) < 0) throw new Exception(); timer.Start(); status.Text = "libmpv ready. Open a stream or file.";
         }
         catch { status.Text = "Engine unavailable. Read ENGINE-SETUP.txt or click Engine setup. Place the x64 libmpv-2.dll beside this EXE, then restart."; }
