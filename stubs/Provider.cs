@@ -17,7 +17,7 @@ public static class Provider
 
     public static void Main(string[] args)
     {
-        string root = Path.GetDirectoryName(typeof(Provider).Assembly.Location);
+        string root = AppDomain.CurrentDomain.BaseDirectory;
         Dictionary<string, object> data = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(Path.Combine(root, "provider.json")));
         HttpListener listener = new HttpListener(); listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/"); listener.Start();
         Console.WriteLine("Provider stand-in on http://127.0.0.1:" + args[0] + "/ (account " + data["username"] + " / " + data["password"] + ")");
