@@ -25,9 +25,12 @@ public static class Provider
         while (true) { HttpListenerContext c = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Serve(c, data, root)); }
     }
 
-    static IEnumerable<Dictionary<string, object>> Rows(Dictionary<string, object> data, string key) { return ((object[])data[key]).Cast<Dictionary<string, object>>(); }
+    static IEnumerable<Dictionary<string, object>> Rows(object list) { return ((object[])list).Cast<Dictionary<string, object>>(); }
 
-    static IEnumerable<Dictionary<string, object>> Episodes(Dictionary<string, object> series) { return ((Dictionary<string, object>)series["seasons"]).Values.SelectMany(s => ((object[])s).Cast<Dictionary<string, object>>()); }
+    static Dictionary<string, object> Seasons(Dictionary<string, object> series) { return (Dictionary<string, object>)series["seasons"]; }
+
+    // A row of provider.json as the player API sends it.
+    static Dictionary<string, object> Reply(Dictionary<string, object> r, string id, string name) { return new Dictionary<string, object> { { id, r["id"] }, { name, r[name] }, { "container_extension", r["extension"] } }; }
 
     static void Serve(HttpListenerContext c, Dictionary<string, object> data, string root)
     {
@@ -41,7 +44,7 @@ public static class Provider
             if (parts.Length == 5 && new[] { "live", "movie", "series" }.Contains(parts[1]))
             {
                 // /KIND/USER/PASSWORD/ID.EXT is the media that provider.json names for that id.
-                IEnumerable<Dictionary<string, object>> rows = parts[1] == "live" ? Rows(data, "live") : parts[1] == "movie" ? Rows(data, "movies") : Rows(data, "series").SelectMany(Episodes);
+                IEnumerable<Dictionary<string, object>> rows = parts[1] == "live" ? Rows(data["live"]) : parts[1] == "movie" ? Rows(data["movies"]) : Rows(data["series"]).SelectMany(r => Seasons(r).Values.SelectMany(Rows));
                 Dictionary<string, object> row = account(parts[2], parts[3]) ? rows.FirstOrDefault(r => Convert.ToString(r["id"]) == Path.GetFileNameWithoutExtension(parts[4])) : null;
                 if (row != null) file = Path.Combine(root, "www", (string)row["file"]);
             }
@@ -55,13 +58,13 @@ public static class Provider
     static object Api(Dictionary<string, object> data, bool account, string action, string seriesId)
     {
         if (!account || action == null) return new Dictionary<string, object> { { "user_info", new Dictionary<string, object> { { "auth", account ? 1 : 0 }, { "status", account ? "Active" : "Disabled" } } } };
-        Func<string, string, object> list = (key, id) => Rows(data, key).Select(r => new Dictionary<string, object> { { id, r["id"] }, { "name", r["name"] }, { "container_extension", r["extension"] } }).ToList();
+        Func<string, string, object> list = (key, id) => Rows(data[key]).Select(r => Reply(r, id, "name")).ToList();
         if (action == "get_live_streams") return list("live", "stream_id");
         if (action == "get_vod_streams") return list("movies", "stream_id");
         if (action == "get_series") return list("series", "series_id");
         if (action != "get_series_info") return new object[0];
-        Dictionary<string, object> series = Rows(data, "series").FirstOrDefault(r => Convert.ToString(r["id"]) == seriesId), episodes = new Dictionary<string, object>();
-        if (series != null) foreach (KeyValuePair<string, object> season in (Dictionary<string, object>)series["seasons"]) episodes[season.Key] = ((object[])season.Value).Cast<Dictionary<string, object>>().Select(e => new Dictionary<string, object> { { "id", e["id"] }, { "title", e["title"] }, { "container_extension", e["extension"] } }).ToList();
+        Dictionary<string, object> series = Rows(data["series"]).FirstOrDefault(r => Convert.ToString(r["id"]) == seriesId), episodes = new Dictionary<string, object>();
+        if (series != null) foreach (KeyValuePair<string, object> season in Seasons(series)) episodes[season.Key] = Rows(season.Value).Select(e => Reply(e, "id", "title")).ToList();
         return new Dictionary<string, object> { { "episodes", episodes } };
     }
 
