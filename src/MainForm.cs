@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 class Player : Form
 {
-    const int ninety = 90;
+    const int bottomHeight = 90;
     IntPtr engine = IntPtr.Zero;
     Panel video = new Panel();
     TextBox url = new TextBox();
@@ -48,7 +48,7 @@ class Player : Form
         Add(top, "Engine setup", () => { string releases = "https://github.com/mpv-player/mpv/releases"; if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", releases); else Process.Start(releases); });
         Add(top, "M3U link", () => CatalogWindow(false)); Add(top, "Xtream Codes", () => CatalogWindow(true));
         video.Dock = DockStyle.Fill; video.BackColor = Color.Black;
-        FlowLayoutPanel bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = ninety, Padding = new Padding(12) };
+        FlowLayoutPanel bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = bottomHeight, Padding = new Padding(12) };
         Add(bottom, "Play / Pause", () => Command("cycle", "pause")); Add(bottom, "Stop", () => Command("stop")); Add(bottom, "Reconnect", () => { if (current != "") Open(current); }); Add(bottom, "-10 sec", () => Command("seek", "-10", "relative")); Add(bottom, "+10 sec", () => Command("seek", "10", "relative")); Add(bottom, "Fullscreen", () => Fullscreen()); Add(bottom, "Licences", () => MessageBox.Show("ALVEVIK application: MIT; full source included. MPV engine is installed separately and has its own licence. See THIRD-PARTY-NOTICES.txt. No Store certification."));
         status.Width = 900; status.Height = 28; status.Text = "Enter an HTTP/HTTPS stream URL or open a media file. URLs stay in memory."; bottom.Controls.Add(status);
         Controls.Add(video); Controls.Add(top); Controls.Add(bottom);
