@@ -261,9 +261,9 @@ public static class Catalog
         object catalog = Json(api + "&action=" + action + (seriesId == "" ? "" : "&series_id=" + Uri.EscapeDataString(seriesId)));
         if (kind == "Series" && seriesId != "")
         {
-            Dictionary<string, object> info2 = catalog as Dictionary<string, object>; object episodes;
+            Dictionary<string, object> seriesInfo = catalog as Dictionary<string, object>; object episodes;
             // A reply without an episodes map yields an empty list, not an error.
-            if (info2 == null || !info2.TryGetValue("episodes", out episodes)) return result;
+            if (seriesInfo == null || !seriesInfo.TryGetValue("episodes", out episodes)) return result;
             Dictionary<string, object> seasons = episodes as Dictionary<string, object>; if (seasons == null) return result;
             foreach (object season in seasons.Values) { object[] list = season as object[]; if (list == null) continue;
                 foreach (object raw in list) { Dictionary<string, object> row = raw as Dictionary<string, object>; if (row == null) continue; string id = Str(row, "id", ""), ext = Str(row, "container_extension", "mp4"); result.Add(new MediaItem { Name = Str(row, "title", "Episode"), Url = baseUrl + "/series/" + user + "/" + pass + "/" + Uri.EscapeDataString(id) + "." + Uri.EscapeDataString(ext) }); }
