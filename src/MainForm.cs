@@ -41,7 +41,7 @@ class Player : Form
         Text = "ALVEVIK MPV 0.1.1"; Size = new Size(1100, 740); BackColor = Color.FromArgb(12, 18, 27); ForeColor = Color.White;
         FlowLayoutPanel top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 110, Padding = new Padding(12) };
         top.Controls.Add(new Label { Text = "ALVEVIK MPV", Width = 180, Height = 30, ForeColor = Color.FromArgb(183,244,104) });
-        url.Width = 500; Compat.PlaceholderTextCompat(url); top.Controls.Add(url);
+        url.Width = 500; url.AccessibleName = "Stream URL"; top.Controls.Add(url);
         Add(top, "Open URL", () => Open(url.Text));
         Add(top, "Open file", () => { using (OpenFileDialog d = new OpenFileDialog()) { d.Filter = "Media files|*.mp4;*.mkv;*.ts;*.m3u8;*.mp3;*.wav|All files|*.*"; if (d.ShowDialog() == DialogResult.OK) Open(d.FileName); } });
         // Mono's Process.Start never hands a URL to the desktop, so on Unix xdg-open opens it.
@@ -182,8 +182,6 @@ class Player : Form
 
     [STAThread] static void Main() { Application.EnableVisualStyles(); Application.Run(new Player()); }
 }
-
-static class Compat { public static void PlaceholderTextCompat(this TextBox t) { t.AccessibleName = "Stream URL"; } }
 
 /// <summary>
 /// ToString supplies the text the ListBox shows.
